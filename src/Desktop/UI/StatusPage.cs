@@ -124,9 +124,9 @@ namespace FenvaRia.ApexWatch.Desktop.UI
             _hero.Update(hr, hr > 0 ? idx - 1 : -1, label, zoneColor, zones,
                 hub.Settings.MaxHeartRate, kcal, hub.Settings.KcalDailyGoal, hint);
 
-            // Only the Neon theme tints the hero card with the zone colour. Other themes keep
+            // Only the Material theme tints the hero card with the zone colour. Other themes keep
             // their own card styling, so it is left untouched.
-            if (Themes.Current.Id == ThemeId.Neon)
+            if (Themes.Current.Id == Themes.Material)
             {
                 _heroCard.Background = Themes.CardBrush(hr > 0 ? (Color?)zoneColor : null);
                 _heroCard.BorderBrush = Themes.CardBorder(hr > 0 ? (Color?)zoneColor : null);
@@ -709,7 +709,7 @@ namespace FenvaRia.ApexWatch.Desktop.UI
                 }, true);
                 var link = U.Button(U.S("lic_btn_get"), delegate
                 {
-                    try { System.Diagnostics.Process.Start("https://store.example"); }
+                    try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://store.example") { UseShellExecute = true }); }
                     catch (Exception ex) { PluginLog.Warn("License link: " + ex.Message); }
                 });
                 stack.Children.Add(U.LabeledRow(U.S("lic_code_label"), code));
