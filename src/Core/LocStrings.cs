@@ -40,6 +40,7 @@ namespace FenvaRia.ApexWatch.Core
             // --- overlay ---
 
             // --- charts ---
+            { "chart_no_hr", E("No heart-rate readings in this session") },
 
         };
     }
