@@ -38,6 +38,12 @@ namespace FenvaRia.ApexWatch.Core
             // --- main window ---
 
             // --- overlay ---
+            { "ov_unit_bpm", E("bpm") },
+            { "ov_unit_kcal_min", E("kcal/min") },
+            { "ov_kcal_total_fmt", E("{0} kcal") },
+            { "ov_title_main", E("ApexWatch heart rate") },
+            { "ov_title_kcal", E("ApexWatch calories") },
+            { "ov_title_logo", E("ApexWatch logo") },
 
             // --- charts ---
 
