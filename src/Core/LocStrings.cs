@@ -34,6 +34,13 @@ namespace FenvaRia.ApexWatch.Core
             // --- games ---
 
             // --- licence and updates ---
+            { "lic_refused_fmt", E("The licence server refused: {0}") },
+            { "lic_no_answer_fmt", E("No answer from the licence server: {0}") },
+            { "lic_bad_answer", E("The licence server sent an answer that cannot be read.") },
+            { "lic_expired", E("The licence has expired.") },
+            { "lic_busy", E("The licence server is already being asked. Try again in a moment.") },
+            { "lic_code_empty", E("Enter a licence code.") },
+            { "upd_bad_feed", E("The update feed is not valid.") },
 
             // --- main window ---
 
