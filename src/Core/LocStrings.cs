@@ -36,6 +36,11 @@ namespace FenvaRia.ApexWatch.Core
             // --- licence and updates ---
 
             // --- main window ---
+            { "nav_status", E("Status") },
+            { "nav_history", E("History") },
+            { "nav_zones", E("Zones") },
+            { "nav_kcal", E("Calories") },
+            { "nav_overlay", E("Overlay") },
 
             // --- overlay ---
 
