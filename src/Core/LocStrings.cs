@@ -335,6 +335,11 @@ namespace FenvaRia.ApexWatch.Core
             { "upd_bad_feed", E("The update feed is not valid.") },
 
             // --- main window ---
+            { "nav_status", E("Status") },
+            { "nav_history", E("History") },
+            { "nav_zones", E("Zones") },
+            { "nav_kcal", E("Calories") },
+            { "nav_overlay", E("Overlay") },
 
             // --- overlay ---
             { "ov_unit_bpm", E("bpm") },
