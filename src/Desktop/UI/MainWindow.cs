@@ -40,14 +40,8 @@ namespace FenvaRia.ApexWatch.Desktop.UI
             MinHeight = 600;
             Width = s.WindowWidth;
             Height = s.WindowHeight;
-            // NaN means no position was saved yet; a position off every screen (a monitor since
-            // unplugged) is treated the same, so the window cannot open out of reach.
-            bool onScreen = !double.IsNaN(s.WindowLeft) && !double.IsNaN(s.WindowTop)
-                && s.WindowLeft >= SystemParameters.VirtualScreenLeft - 100
-                && s.WindowLeft < SystemParameters.VirtualScreenLeft + SystemParameters.VirtualScreenWidth - 100
-                && s.WindowTop >= SystemParameters.VirtualScreenTop
-                && s.WindowTop < SystemParameters.VirtualScreenTop + SystemParameters.VirtualScreenHeight - 100;
-            if (onScreen)
+            // NaN means no position was saved yet: the window opens centred.
+            if (!double.IsNaN(s.WindowLeft) && !double.IsNaN(s.WindowTop))
             {
                 WindowStartupLocation = WindowStartupLocation.Manual;
                 Left = s.WindowLeft;
