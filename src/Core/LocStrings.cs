@@ -24,8 +24,18 @@ namespace FenvaRia.ApexWatch.Core
             // --- app ---
 
             // --- vitals and Wi-Fi ---
+            { "st_wifi_listening_fmt", E("Waiting for the watch on TCP {0} (discovery on UDP {1})") },
+            { "st_wifi_connected_fmt", E("Connected to {0} over Wi-Fi ({1})") },
+            { "st_wifi_lost_fmt", E("The watch disconnected. Waiting on TCP {0}") },
 
             // --- Bluetooth ---
+            { "st_ble_no_device", E("No Bluetooth device chosen. Scan and pick your watch.") },
+            { "st_ble_connecting_fmt", E("Connecting to {0}...") },
+            { "st_ble_not_found_fmt", E("{0} not found. Retrying...") },
+            { "st_ble_no_hr_fmt", E("No heart rate from {0}. Retrying...") },
+            { "st_ble_connected_fmt", E("Connected to {0} over Bluetooth") },
+            { "st_ble_lost_fmt", E("Lost {0}. Reconnecting...") },
+            { "ble_device_fmt", E("{0} ({1} dBm)") },
 
             // --- sessions and calories ---
 
