@@ -35,8 +35,12 @@ namespace ApexWatch.Tests
                 Assert.Equal(1, raised);
 
                 // An empty Italian cell gives the English text.
-                var row = LocStrings.Table.First(kv => string.IsNullOrEmpty(kv.Value[1]));
-                Assert.Equal(row.Value[0], Loc.T(row.Key));
+                var row = LocStrings.Table["m_saved"];
+                string italian = row[1];
+                row[1] = "";
+                try { Assert.Equal(row[0], Loc.T("m_saved")); }
+                finally { row[1] = italian; }
+                Assert.Equal(italian, Loc.T("m_saved"));
 
                 // Too few arguments: the unformatted text instead of an exception.
                 Assert.Equal(Loc.T("game_time_hm_fmt"), Loc.F("game_time_hm_fmt", 3));
@@ -67,7 +71,22 @@ namespace ApexWatch.Tests
             string[] row;
             var missing = keys.Where(k => !LocStrings.Table.TryGetValue(k, out row) || string.IsNullOrEmpty(row[0])).ToList();
             Assert.True(missing.Count == 0, "No English for: " + string.Join(", ", missing));
+
+            // Every language has every used key, with the placeholders of the English text.
+            var bad = new List<string>();
+            foreach (var key in keys)
+            {
+                row = LocStrings.Table[key];
+                string expected = Placeholders(row[0]);
+                for (int i = 1; i < row.Length; i++)
+                    if (string.IsNullOrWhiteSpace(row[i]) || Placeholders(row[i]) != expected)
+                        bad.Add(LocStrings.Languages[i] + ":" + key);
+            }
+            Assert.True(bad.Count == 0, "Missing or unlike translations: " + string.Join(", ", bad));
         }
+
+        private static string Placeholders(string text) =>
+            string.Join(" ", Regex.Matches(text, @"\{\d+[^}]*\}|\\n").Select(m => m.Value).OrderBy(v => v, StringComparer.Ordinal));
 
         private static string RepoRoot()
         {
