@@ -13,5 +13,20 @@ namespace FenvaRia.ApexWatch.Core
         /// <summary>Machine-wide folder: licence and device id.</summary>
         public static string SharedRoot => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ApexWatch");
+
+        /// <summary>
+        /// Writes a file atomically: the text goes to a .tmp file first, which then replaces the
+        /// file, so a failed write never leaves half a file behind. The folder is created when
+        /// needed; failures throw.
+        /// </summary>
+        public static void WriteAtomic(string path, string text)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            string tmp = path + ".tmp";
+            File.WriteAllText(tmp, text);
+            // File.Move does not overwrite the target, so the old file goes first.
+            if (File.Exists(path)) File.Delete(path);
+            File.Move(tmp, path);
+        }
     }
 }

@@ -249,11 +249,7 @@ namespace FenvaRia.ApexWatch.Core
         {
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(_path));
-                string tmp = _path + ".tmp";
-                File.WriteAllText(tmp, JsonConvert.SerializeObject(_entries, Formatting.Indented));
-                if (File.Exists(_path)) File.Delete(_path);
-                File.Move(tmp, _path);
+                AppDataFolder.WriteAtomic(_path, JsonConvert.SerializeObject(_entries, Formatting.Indented));
             }
             catch (Exception ex)
             {

@@ -52,14 +52,7 @@ namespace FenvaRia.ApexWatch.Core
         {
             // No indentation: a session holds thousands of samples per list.
             string json = JsonConvert.SerializeObject(data, Formatting.None);
-            lock (SaveLock)
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
-                string tmp = path + ".tmp";
-                File.WriteAllText(tmp, json);
-                if (File.Exists(path)) File.Delete(path);
-                File.Move(tmp, path);
-            }
+            lock (SaveLock) AppDataFolder.WriteAtomic(path, json);
         }
 
         /// <summary>Reads a session; throws when the file is missing or not a session.</summary>

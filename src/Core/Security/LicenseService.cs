@@ -296,16 +296,11 @@ namespace FenvaRia.ApexWatch.Core.Security
             return created;
         }
 
-        private void WriteAtomic(string path, string text)
+        private static void WriteAtomic(string path, string text)
         {
             try
             {
-                Directory.CreateDirectory(_folder);
-                // Written to a .tmp first, so a failed write leaves the previous file in place.
-                var tmp = path + ".tmp";
-                File.WriteAllText(tmp, text);
-                if (File.Exists(path)) File.Delete(path);
-                File.Move(tmp, path);
+                AppDataFolder.WriteAtomic(path, text);
             }
             catch (Exception e)
             {
