@@ -65,7 +65,7 @@ namespace ApexWatch.Tests
             Directory.CreateDirectory(_dir);
             File.WriteAllText(Path.Combine(_dir, "license.json"),
                 "{\"Code\":\"AW-1\",\"DeviceId\":\"" + deviceId + "\",\"Holder\":\"Ann\",\"Status\":\"" + status
-                + "\",\"ExpiresUtc\":\"" + expiresUtc.ToString("o") + "\",\"ValidatedUtc\":\"2000-01-01T00:00:00Z\"}");
+                + "\",\"ExpiresUtc\":\"" + expiresUtc.ToString("o") + "\",\"ValidatedUtc\":\"" + DateTime.UtcNow.ToString("o") + "\"}");
         }
 
         LicenseService Loaded()
@@ -91,8 +91,19 @@ namespace ApexWatch.Tests
             Assert.False(again.IsUsable);
         }
 
+        /// <summary>Calls RefreshIfNeeded and waits until its server call has ended.</summary>
+        static async Task Refreshed(LicenseService svc)
+        {
+            var done = new TaskCompletionSource<bool>();
+            Action ended = () => { if (!svc.IsBusy) done.TrySetResult(true); };
+            svc.Changed += ended;
+            svc.RefreshIfNeeded();
+            Assert.Same(done.Task, await Task.WhenAny(done.Task, Task.Delay(5000)));
+            svc.Changed -= ended;
+        }
+
         [Fact]
-        public async Task ServerRefusal_FailsActivation_AndEndsStoredLicence()
+        public async Task StoredLicence_IsUsableOnlyOnceTheServerAnswers_AndRefusalEndsIt()
         {
             _status = 403;
             _body = "{\"error\":\"unknown code\"}";
@@ -106,13 +117,23 @@ namespace ApexWatch.Tests
             Assert.False(svc.IsBusy);
             Assert.False(File.Exists(Path.Combine(_dir, "license.json")));
 
-            // The daily re-validation of a stored licence: a refusal ends it and removes the file.
-            Store(svc.DeviceId, "Expired", DateTime.UtcNow.AddDays(-1));
+            // A stored licence file, however fresh its stamp, is not usable until the server has
+            // answered for it; the first check of a run asks at once.
+            Store(svc.DeviceId, "Active", DateTime.UtcNow.AddYears(1));
             svc.Load();
-            var done = new TaskCompletionSource<bool>();
-            svc.Changed += () => { if (!svc.IsBusy) done.TrySetResult(true); };
-            svc.RefreshIfNeeded();
-            Assert.Same(done.Task, await Task.WhenAny(done.Task, Task.Delay(5000)));
+            Assert.Equal(LicenseStatus.Active, svc.Status);
+            Assert.False(svc.IsUsable);
+            _status = 200;
+            _body = "{\"holder\":\"Ann\",\"expiresUtc\":\"" + DateTime.UtcNow.AddYears(1).ToString("o") + "\"}";
+            await Refreshed(svc);
+            Assert.True(svc.IsUsable);
+
+            // Loaded again (a new run), the same file asks again, and a refusal ends it and removes the file.
+            svc.Load();
+            Assert.False(svc.IsUsable);
+            _status = 403;
+            _body = "{\"error\":\"unknown code\"}";
+            await Refreshed(svc);
             Assert.Equal(LicenseStatus.None, svc.Status);
             Assert.Equal(Loc.F("lic_refused_fmt", "unknown code"), svc.LastError);
             Assert.False(File.Exists(Path.Combine(_dir, "license.json")));

@@ -55,8 +55,8 @@ namespace FenvaRia.ApexWatch.Core.Security
         /// <summary>Every field below and the files are read and written under _sync.</summary>
         private readonly object _sync = new object();
         private readonly string _folder;
-        // When the server last confirmed the licence (stored), and when it was last asked (this run).
-        private DateTime _validatedUtc;
+        // Whether the server has answered for the licence in this run, and when it was last asked.
+        private bool _confirmed;
         private DateTime _lastTryUtc = DateTime.MinValue;
 
         public LicenseService(string folder)
@@ -65,10 +65,13 @@ namespace FenvaRia.ApexWatch.Core.Security
         }
 
         public LicenseStatus Status { get; private set; }
-        /// <summary>Only an active licence whose expiry is still ahead lets the data source run.</summary>
+        /// <summary>
+        /// Only an active licence whose expiry is still ahead, and that the server has answered for in
+        /// this run, lets the data source run: without a key, a stored file alone proves nothing.
+        /// </summary>
         public bool IsUsable
         {
-            get { lock (_sync) return Status == LicenseStatus.Active && Info != null && Info.ExpiresUtc > DateTime.UtcNow; }
+            get { lock (_sync) return _confirmed && Status == LicenseStatus.Active && Info != null && Info.ExpiresUtc > DateTime.UtcNow; }
         }
         /// <summary>True while a server call runs; Changed follows once it is false again.</summary>
         public bool IsBusy { get; private set; }
@@ -85,6 +88,7 @@ namespace FenvaRia.ApexWatch.Core.Security
             lock (_sync)
             {
                 DeviceId = LoadDeviceIdLocked();
+                _confirmed = false;
                 Stored s = null;
                 try
                 {
@@ -102,14 +106,12 @@ namespace FenvaRia.ApexWatch.Core.Security
                     Status = LicenseStatus.None;
                     Info = null;
                     Code = "";
-                    _validatedUtc = DateTime.MinValue;
                 }
                 else
                 {
                     Status = s.Status;
                     Info = new LicenseInfo { Holder = s.Holder ?? "", ExpiresUtc = s.ExpiresUtc.ToUniversalTime() };
                     Code = s.Code;
-                    _validatedUtc = s.ValidatedUtc.ToUniversalTime();
                 }
             }
             RaiseChanged();
@@ -192,8 +194,9 @@ namespace FenvaRia.ApexWatch.Core.Security
         }
 
         /// <summary>
-        /// Re-validates the licence with the server at most once a day, in the background. A refusal
-        /// ends the licence; no answer (offline) leaves it as it is.
+        /// Asks the server for the stored licence in the background: on every call until it has
+        /// answered in this run, then at most once a day. A refusal ends the licence; no answer
+        /// (offline) leaves it as it is.
         /// </summary>
         public void RefreshIfNeeded()
         {
@@ -202,10 +205,7 @@ namespace FenvaRia.ApexWatch.Core.Security
             {
                 var now = DateTime.UtcNow;
                 if (Status == LicenseStatus.None || IsBusy) return;
-                var last = _validatedUtc > _lastTryUtc ? _validatedUtc : _lastTryUtc;
-                // A validation stamp ahead of the clock did not come from this clock, so it does not
-                // put the check off.
-                if (_validatedUtc <= now && now - last < RefreshEvery) return;
+                if (_confirmed && now - _lastTryUtc < RefreshEvery) return;
                 _lastTryUtc = now;
                 IsBusy = true;
                 code = Code;
@@ -253,7 +253,7 @@ namespace FenvaRia.ApexWatch.Core.Security
             Info = new LicenseInfo { Holder = a.Holder ?? "", ExpiresUtc = a.ExpiresUtc.Value.ToUniversalTime() };
             Status = Info.ExpiresUtc > DateTime.UtcNow ? LicenseStatus.Active : LicenseStatus.Expired;
             LastError = Status == LicenseStatus.Active ? "" : Loc.T("lic_expired");
-            _validatedUtc = DateTime.UtcNow;
+            _confirmed = true;
             SaveLocked();
         }
 
@@ -262,7 +262,7 @@ namespace FenvaRia.ApexWatch.Core.Security
             Status = LicenseStatus.None;
             Info = null;
             Code = "";
-            _validatedUtc = DateTime.MinValue;
+            _confirmed = false;
             try { if (File.Exists(LicensePath)) File.Delete(LicensePath); }
             catch (Exception e) { PluginLog.Error("Removing the licence file", e); }
         }
@@ -272,7 +272,7 @@ namespace FenvaRia.ApexWatch.Core.Security
             var s = new Stored
             {
                 Code = Code, DeviceId = DeviceId, Holder = Info.Holder, ExpiresUtc = Info.ExpiresUtc,
-                Status = Status, ValidatedUtc = _validatedUtc,
+                Status = Status,
             };
             WriteAtomic(LicensePath, JsonConvert.SerializeObject(s, Formatting.Indented));
         }
@@ -400,7 +400,6 @@ namespace FenvaRia.ApexWatch.Core.Security
             public DateTime ExpiresUtc { get; set; }
             [JsonConverter(typeof(StringEnumConverter))]
             public LicenseStatus Status { get; set; }
-            public DateTime ValidatedUtc { get; set; }
         }
     }
 }
