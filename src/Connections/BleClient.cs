@@ -135,6 +135,9 @@ namespace FenvaRia.ApexWatch.Connections
             if (device.ConnectionStatus == BluetoothConnectionStatus.Disconnected) dropped.TrySetResult(true);
             using (token.Register(() => dropped.TrySetCanceled()))
                 await dropped.Task;
+            // Held until the drop: collected characteristics stop raising ValueChanged.
+            GC.KeepAlive(hr);
+            GC.KeepAlive(battery);
             PluginLog.Info("Bluetooth: lost " + _label);
             _state.ResetDevice(Loc.F("st_ble_lost_fmt", _label));
         }

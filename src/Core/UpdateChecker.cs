@@ -22,7 +22,7 @@ namespace FenvaRia.ApexWatch.Core
         // The installer of the version found by the last check.
         private volatile Uri _installer;
 
-        public UpdateState State { get; private set; }
+        public UpdateState State { get; private set; } = UpdateState.Checking;
         public string LatestVersion { get; private set; } = "";
         public string Error { get; private set; } = "";
 

@@ -136,7 +136,7 @@ namespace FenvaRia.ApexWatch.Desktop
                 // The Closed handler clears the field so the next call builds a fresh window
                 // instead of showing a closed one.
                 Window = new MainWindow(0);
-                Window.Closed += (s, e) => { Window = null; };
+                Window.Closed += (s, e) => { if (Window == s) Window = null; };
             }
             if (!Window.IsVisible) Window.Show();
             if (Window.WindowState == WindowState.Minimized)
