@@ -254,6 +254,7 @@ namespace FenvaRia.ApexWatch.Core.Security
             Status = Info.ExpiresUtc > DateTime.UtcNow ? LicenseStatus.Active : LicenseStatus.Expired;
             LastError = Status == LicenseStatus.Active ? "" : Loc.T("lic_expired");
             _confirmed = true;
+            _lastTryUtc = DateTime.UtcNow;
             SaveLocked();
         }
 
