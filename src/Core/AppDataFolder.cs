@@ -28,5 +28,23 @@ namespace FenvaRia.ApexWatch.Core
             if (File.Exists(path)) File.Delete(path);
             File.Move(tmp, path);
         }
+
+        /// <summary>
+        /// The trimmed text of a file beside the app's assembly (an installer-written setting), or
+        /// null when the file is missing, empty or unreadable.
+        /// </summary>
+        public static string ReadBesideAssembly(string fileName)
+        {
+            try
+            {
+                string dir = Path.GetDirectoryName(typeof(AppDataFolder).Assembly.Location);
+                if (string.IsNullOrEmpty(dir)) return null;
+                string path = Path.Combine(dir, fileName);
+                if (!File.Exists(path)) return null;
+                string text = File.ReadAllText(path).Trim();
+                return text.Length > 0 ? text : null;
+            }
+            catch (Exception) { return null; }
+        }
     }
 }

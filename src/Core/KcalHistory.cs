@@ -145,13 +145,7 @@ namespace FenvaRia.ApexWatch.Core
             foreach (string path in Directory.GetFiles(folder, "*.json"))
             {
                 if (IsSamePath(path, excludePath) || known.Contains(IdFromPath(path))) continue;
-                try
-                {
-                    SessionData data = SessionStore.Load(path);
-                    data.ComputeStats();
-                    KcalProfile p = (profile ?? new KcalProfile()).WithInput(data.Car);
-                    found.Add(FromSession(data, path, KcalCalculator.SessionKcal(p, data), p));
-                }
+                try { found.Add(EntryOf(path, profile)); }
                 catch (Exception ex)
                 {
                     PluginLog.Warn("Session not imported: " + Path.GetFileName(path) + ": " + ex.Message);
@@ -195,13 +189,7 @@ namespace FenvaRia.ApexWatch.Core
             {
                 string path = Path.Combine(folder ?? "", e.Id + ".json");
                 if (IsSamePath(path, excludePath) || !File.Exists(path)) continue;
-                try
-                {
-                    SessionData data = SessionStore.Load(path);
-                    data.ComputeStats();
-                    KcalProfile p = (profile ?? new KcalProfile()).WithInput(data.Car);
-                    updated[e.Id] = FromSession(data, path, KcalCalculator.SessionKcal(p, data), p);
-                }
+                try { updated[e.Id] = EntryOf(path, profile); }
                 catch (Exception ex)
                 {
                     PluginLog.Warn("Session not recalculated: " + e.Id + ": " + ex.Message);
@@ -234,6 +222,15 @@ namespace FenvaRia.ApexWatch.Core
         public List<KcalEntry> Snapshot()
         {
             lock (_sync) return new List<KcalEntry>(_entries);
+        }
+
+        /// <summary>The entry of a stored session file, computed with the profile and the session's own input.</summary>
+        private static KcalEntry EntryOf(string path, KcalProfile profile)
+        {
+            SessionData data = SessionStore.Load(path);
+            data.ComputeStats();
+            KcalProfile p = (profile ?? new KcalProfile()).WithInput(data.Car);
+            return FromSession(data, path, KcalCalculator.SessionKcal(p, data), p);
         }
 
         private static bool IsSamePath(string a, string b)

@@ -28,7 +28,7 @@ namespace FenvaRia.ApexWatch.Core
 
         public async Task CheckAsync()
         {
-            string feed = ReadFeedUrl();
+            string feed = AppDataFolder.ReadBesideAssembly(FeedFile);
             if (feed == null)
             {
                 State = UpdateState.NotConfigured;
@@ -88,21 +88,6 @@ namespace FenvaRia.ApexWatch.Core
         private static Version Full(Version v)
         {
             return new Version(v.Major, v.Minor, Math.Max(0, v.Build), Math.Max(0, v.Revision));
-        }
-
-        /// <summary>The feed URL from the file beside the assembly, or null when there is none.</summary>
-        private static string ReadFeedUrl()
-        {
-            try
-            {
-                string dir = Path.GetDirectoryName(typeof(UpdateChecker).Assembly.Location);
-                if (string.IsNullOrEmpty(dir)) return null;
-                string path = Path.Combine(dir, FeedFile);
-                if (!File.Exists(path)) return null;
-                string url = File.ReadAllText(path).Trim();
-                return url.Length > 0 ? url : null;
-            }
-            catch (Exception) { return null; }
         }
     }
 }

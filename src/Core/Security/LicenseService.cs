@@ -319,15 +319,7 @@ namespace FenvaRia.ApexWatch.Core.Security
         /// <summary>The base URL from the file beside the assembly, or the default server.</summary>
         private static string ServerBase()
         {
-            string url = null;
-            try
-            {
-                string dir = Path.GetDirectoryName(typeof(LicenseService).Assembly.Location);
-                string path = string.IsNullOrEmpty(dir) ? null : Path.Combine(dir, ServerFile);
-                if (path != null && File.Exists(path)) url = File.ReadAllText(path).Trim();
-            }
-            catch (Exception) { }
-            if (string.IsNullOrEmpty(url)) url = DefaultServer;
+            string url = AppDataFolder.ReadBesideAssembly(ServerFile) ?? DefaultServer;
             // The action names resolve under the base only when it ends in a slash.
             return url.EndsWith("/") ? url : url + "/";
         }
