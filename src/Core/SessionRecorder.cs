@@ -52,6 +52,8 @@ namespace FenvaRia.ApexWatch.Core
         /// one extra write.
         /// </summary>
         private volatile bool _saving;
+        /// <summary>The last autosave started; the final save waits for it so it is written last.</summary>
+        private System.Threading.Tasks.Task _autosave;
         private double _kcalPerMinSmooth;
         /// <summary>
         /// A value of -1 marks that no sample exists yet, so the first sample adds no calories.
@@ -346,6 +348,7 @@ namespace FenvaRia.ApexWatch.Core
         {
             SessionData snapshot;
             string path;
+            System.Threading.Tasks.Task autosave;
 
             lock (_sync)
             {
@@ -354,6 +357,7 @@ namespace FenvaRia.ApexWatch.Core
                 // other thread touches.
                 snapshot = _current.DeepCopy();
                 path = _currentPath;
+                autosave = _autosave;
                 _current = null;
                 _currentKey = null;
                 _currentPath = null;
@@ -371,6 +375,8 @@ namespace FenvaRia.ApexWatch.Core
             {
                 try
                 {
+                    // An autosave still writing an older snapshot must not land after this save.
+                    if (autosave != null) autosave.Wait();
                     if (keep)
                     {
                         SessionStore.Save(snapshot, path);
@@ -438,7 +444,7 @@ namespace FenvaRia.ApexWatch.Core
             if (snapshot.ValidHeartRateCount() < MinValidHeartRateSamples) return;
 
             _saving = true;
-            System.Threading.Tasks.Task.Run(delegate
+            _autosave = System.Threading.Tasks.Task.Run(delegate
             {
                 try
                 {

@@ -306,19 +306,19 @@ namespace FenvaRia.ApexWatch.Core
             return result;
         }
 
-        /// <summary>Returns the 1–5 zone for a BPM, 0 when there is no heart rate.</summary>
+        /// <summary>Returns the 1–5 zone for a BPM, 0 when there is no heart rate or it is below
+        /// zone 1's minimum.</summary>
         public static int Compute(IList<HeartRateZoneSetting> zones, int heartRate)
         {
             if (zones == null || zones.Count == 0 || heartRate <= 0) return 0;
 
-            // Zones are scanned from the top; any positive BPM below zone 2 reports zone 1, even
-            // below zone 1's minimum.
-            for (int i = zones.Count - 1; i >= 1; i--)
+            // Zones are scanned from the top; a BPM below zone 1's minimum reports zone 0.
+            for (int i = zones.Count - 1; i >= 0; i--)
             {
                 if (heartRate >= zones[i].MinBpm) return i + 1;
             }
 
-            return 1;
+            return 0;
         }
 
         public static string NameOf(IList<HeartRateZoneSetting> zones, int zone)

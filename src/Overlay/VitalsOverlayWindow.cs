@@ -210,8 +210,8 @@ namespace FenvaRia.ApexWatch.Overlay
 
             var zones = _hub.Zones;
             _heartRate = _hub.State.Current.ValidHeartRate(DateTime.UtcNow);
-            // Compute gives 0 without a reading; ColorOf then gives the grey below-zone colour
-            // and NameOf an empty name.
+            // Compute gives 0 without a reading or below zone 1; ColorOf then gives the grey
+            // below-zone colour and NameOf an empty name.
             int zone = HeartRateZones.Compute(zones, _heartRate);
             Color zoneColor = HeartRateZones.ColorOrDefault(HeartRateZones.ColorOf(zones, zone), AutoLabel);
             _heartBrush.Color = _heartColor ?? zoneColor;

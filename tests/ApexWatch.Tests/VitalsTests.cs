@@ -101,6 +101,18 @@ namespace ApexWatch.Tests
         }
 
         [Fact]
+        public void Zone_IsZeroBelowZoneOne_ThenCountsFromItsMinimum()
+        {
+            var zones = new System.Collections.Generic.List<HeartRateZoneSetting>();
+            foreach (int min in new[] { 95, 114, 133, 152, 171 })
+                zones.Add(new HeartRateZoneSetting { MinBpm = min });
+            Assert.Equal(0, HeartRateZones.Compute(zones, 60));
+            Assert.Equal(1, HeartRateZones.Compute(zones, 95));
+            Assert.Equal(2, HeartRateZones.Compute(zones, 120));
+            Assert.Equal(5, HeartRateZones.Compute(zones, 200));
+        }
+
+        [Fact]
         public void HeartRateMeasurement_ReadsUint8AndUint16_RejectsShort()
         {
             int bpm;

@@ -70,6 +70,8 @@ namespace FenvaRia.ApexWatch.Desktop.Games
         /// </summary>
         private string _path;
         private readonly object _sync = new object();
+        /// <summary>Serializes whole saves, so a later snapshot is always the one written last.</summary>
+        private readonly object _saveLock = new object();
         private FileData _data = new FileData();
 
         public GameLibrary(string path)
@@ -110,23 +112,26 @@ namespace FenvaRia.ApexWatch.Desktop.Games
 
         private void Save()
         {
-            string json, path;
-            // The JSON is produced under the lock so a consistent snapshot is written while later
-            // mutations can continue.
-            lock (_sync) { json = JsonConvert.SerializeObject(_data, Formatting.Indented); path = _path; }
-            try
+            lock (_saveLock)
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
-                // Writing to a .tmp file first means a failed write leaves the previous file in
-                // place; between the Delete and the Move only the .tmp exists.
-                var tmp = path + ".tmp";
-                File.WriteAllText(tmp, json);
-                if (File.Exists(path)) File.Delete(path);
-                File.Move(tmp, path);
-            }
-            catch (Exception e)
-            {
-                PluginLog.Error("Saving games", e);
+                string json, path;
+                // The JSON is produced under the lock so a consistent snapshot is written while
+                // later mutations can continue.
+                lock (_sync) { json = JsonConvert.SerializeObject(_data, Formatting.Indented); path = _path; }
+                try
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
+                    // Writing to a .tmp file first means a failed write leaves the previous file in
+                    // place; between the Delete and the Move only the .tmp exists.
+                    var tmp = path + ".tmp";
+                    File.WriteAllText(tmp, json);
+                    if (File.Exists(path)) File.Delete(path);
+                    File.Move(tmp, path);
+                }
+                catch (Exception e)
+                {
+                    PluginLog.Error("Saving games", e);
+                }
             }
         }
 

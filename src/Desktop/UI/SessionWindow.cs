@@ -90,15 +90,18 @@ namespace FenvaRia.ApexWatch.Desktop.UI
                 try
                 {
                     // The session file, its kcal history entry and the recorder's session list are
-                    // all updated together. If the delete throws, the later steps are skipped and
-                    // the failure is only logged.
+                    // all updated together. If the delete throws, the later steps are skipped, the
+                    // failure is logged and shown, and the window stays open.
                     SessionStore.Delete(path);
                     hub.Kcal.Remove(KcalHistory.IdFromPath(path));
                     hub.Recorder.NotifySessionsChanged();
                 }
-                catch (Exception ex) { PluginLog.Warn("Delete session: " + ex.Message); }
-                // The window closes even when the delete failed, because the exception is caught
-                // above.
+                catch (Exception ex)
+                {
+                    PluginLog.Warn("Delete session: " + ex.Message);
+                    AwDialog.Info(this, U.S("btn_delete"), ex.Message);
+                    return;
+                }
                 Close();
             }, false, "M19,4H15.5L14.5,3H9.5L8.5,4H5V6H19M6,19A2,2 0 0,0 8,21H16A2,2 0 0,0 18,19V7H6V19Z");
 
